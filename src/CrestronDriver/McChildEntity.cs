@@ -64,14 +64,14 @@ namespace EvvoNia.SyteRix.CrestronDriver
 
         protected virtual bool AlwaysOnline => false;
 
-        [EntityProperty(Id = "onlineIndicator:isOnline", Type = DriverEntityValueType.boolean)]
+        [EntityProperty(Id = "onlineIndicator:isOnline", Type = DriverEntityValueType.Boolean)]
         public bool OnlineIndicatorIsOnline
         {
             get => _isOnline;
             private set => Set("onlineIndicator:isOnline", value, ref _isOnline);
         }
 
-        [EntityProperty(Id = "readyIndicator:isReady", Type = DriverEntityValueType.boolean)]
+        [EntityProperty(Id = "readyIndicator:isReady", Type = DriverEntityValueType.Boolean)]
         public bool ReadyIndicatorIsReady
         {
             get => _isReady;
@@ -79,7 +79,7 @@ namespace EvvoNia.SyteRix.CrestronDriver
         }
 
         [EntityProperty(Id = "deviceLabel", FriendlyName = "Device Label",
-            Type = DriverEntityValueType.@string)]
+            Type = DriverEntityValueType.String)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public string DeviceLabel
         {
@@ -87,7 +87,7 @@ namespace EvvoNia.SyteRix.CrestronDriver
             protected set => Set("deviceLabel", value, ref _deviceLabel);
         }
 
-        [EntityProperty(Id = "tileStatus", Type = DriverEntityValueType.@string)]
+        [EntityProperty(Id = "tileStatus", Type = DriverEntityValueType.String)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public string TileStatus
         {
@@ -229,7 +229,7 @@ namespace EvvoNia.SyteRix.CrestronDriver
         public double Level => _level;
 
         [EntityProperty(Id = "isOn", FriendlyName = "On",
-            Type = DriverEntityValueType.boolean)]
+            Type = DriverEntityValueType.Boolean)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public bool IsOn
         {
@@ -237,7 +237,7 @@ namespace EvvoNia.SyteRix.CrestronDriver
             private set => Set("isOn", value, ref _isOn);
         }
 
-        [EntityProperty(Id = "tileIcon", Type = DriverEntityValueType.@string)]
+        [EntityProperty(Id = "tileIcon", Type = DriverEntityValueType.String)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public string TileIcon
         {
@@ -245,17 +245,17 @@ namespace EvvoNia.SyteRix.CrestronDriver
             private set => Set("tileIcon", value, ref _tileIcon);
         }
 
-        [EntityProperty(Id = "isDimmable", Type = DriverEntityValueType.boolean)]
+        [EntityProperty(Id = "isDimmable", Type = DriverEntityValueType.Boolean)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public bool IsDimmable => _dimmable;
 
-        [EntityProperty(Id = "isRelay", Type = DriverEntityValueType.boolean)]
+        [EntityProperty(Id = "isRelay", Type = DriverEntityValueType.Boolean)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public bool IsRelay => !_dimmable;
 
         /// <summary>Liga ou desliga a saída.</summary>
         [EntityCommand(Id = "setIsOn", FriendlyName = "Set On")]
-        public void SetIsOn([EntityParameter(Id = "value", Type = DriverEntityValueType.boolean)] bool value)
+        public void SetIsOn([EntityParameter(Id = "value", Type = DriverEntityValueType.Boolean)] bool value)
         {
             if (Blocked())
             {
@@ -274,7 +274,7 @@ namespace EvvoNia.SyteRix.CrestronDriver
         /// </summary>
         [EntityCommand(Id = "setLevel", FriendlyName = "Set Level")]
         [EntityCommandMetadata(Programmable = true)]
-        public void SetLevel([EntityParameter(Id = "value", Type = DriverEntityValueType.number)] double value)
+        public void SetLevel([EntityParameter(Id = "value", Type = DriverEntityValueType.Decimal)] double value)
         {
             if (Blocked())
             {
@@ -359,8 +359,8 @@ namespace EvvoNia.SyteRix.CrestronDriver
         [EntityCommand(Id = "setLevelWithRamp", FriendlyName = "Set Level With Ramp")]
         [EntityCommandMetadata(Programmable = true)]
         public void SetLevelWithRamp(
-            [EntityParameter(Id = "level", Type = DriverEntityValueType.number)] double level,
-            [EntityParameter(Id = "rampSeconds", Type = DriverEntityValueType.number)] double rampSeconds)
+            [EntityParameter(Id = "level", Type = DriverEntityValueType.Decimal)] double level,
+            [EntityParameter(Id = "rampSeconds", Type = DriverEntityValueType.Decimal)] double rampSeconds)
         {
             CancelPending();
             if (Blocked()) return;
@@ -374,7 +374,7 @@ namespace EvvoNia.SyteRix.CrestronDriver
         /// <summary>Liga, aguarda e desliga.</summary>
         [EntityCommand(Id = "pulse", FriendlyName = "Pulse")]
         [EntityCommandMetadata(Programmable = true)]
-        public void Pulse([EntityParameter(Id = "milliseconds", Type = DriverEntityValueType.number)] double milliseconds)
+        public void Pulse([EntityParameter(Id = "milliseconds", Type = DriverEntityValueType.Decimal)] double milliseconds)
         {
             if (Blocked()) return;
 

@@ -60,15 +60,15 @@ namespace EvvoNia.SyteRix.CrestronDriver
 
         protected override bool AlwaysOnline { get { return true; } }
 
-        [EntityProperty(Id = "moduleStatus", Type = DriverEntityValueType.STRING)]
+        [EntityProperty(Id = "moduleStatus", Type = DriverEntityValueType.String)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public string ModuleStatus { get { return _moduleStatus; } private set { Set("moduleStatus", value, ref _moduleStatus); } }
 
-        [EntityProperty(Id = "moduleInfo", Type = DriverEntityValueType.STRING)]
+        [EntityProperty(Id = "moduleInfo", Type = DriverEntityValueType.String)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public string ModuleInfo { get { return _moduleInfo; } private set { Set("moduleInfo", value, ref _moduleInfo); } }
 
-        [EntityProperty(Id = "inputsSummary", Type = DriverEntityValueType.STRING)]
+        [EntityProperty(Id = "inputsSummary", Type = DriverEntityValueType.String)]
         [EntityPropertyMetadata(ExtensionUiProperty = true)]
         public string InputsSummary { get { return _inputsSummary; } private set { Set("inputsSummary", value, ref _inputsSummary); } }
 
@@ -81,7 +81,7 @@ namespace EvvoNia.SyteRix.CrestronDriver
         internal IEnumerable<string> EventIds { get { return _events.Keys.ToList(); } }
 
         [EntityCommand(Id = "setBlindCount", FriendlyName = "Set Curtain Count")]
-        public void SetBlindCount([EntityParameter(Id = "value", Type = DriverEntityValueType.INTEGER)] double value)
+        public void SetBlindCount([EntityParameter(Id = "value", Type = DriverEntityValueType.Integer)] double value)
         {
             // Math.Round uses banker's rounding: 2.5 becomes 2 and 3.5 becomes 4.
             Controller.SetBlindCount(Slot, (int)Math.Round(value));

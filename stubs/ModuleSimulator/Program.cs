@@ -1,6 +1,7 @@
 // Stand-in for the wired modules (a device that can't be had here): simulates relay and dimmer
 // modules on loopback, speaking their line protocol over TCP. It does not reference the driver.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -20,14 +21,17 @@ namespace ModuleSimulator
         private readonly List<Stream> _clients = new List<Stream>();
         private TcpListener _listener;
 
-        public SimulatedModule(int port, bool dimmer, int outputs, string mac)
+        public SimulatedModule(string ip, int port, bool dimmer, int outputs, string mac)
         {
+            Ip = ip;
             Port = port;
             Dimmer = dimmer;
             Outputs = new int[outputs];
             Mac = mac.Replace(":", string.Empty).Replace("-", string.Empty).ToUpperInvariant();
         }
 
+        /// <summary>A loopback address (127.x.x.x): the driver tells modules apart by address.</summary>
+        public string Ip { get; }
         public int Port { get; private set; }
         public bool Dimmer { get; }
         public string Mac { get; }
@@ -36,13 +40,13 @@ namespace ModuleSimulator
         public int[] Inputs { get; } = new int[12];
         public int[] Blinds { get; } = new int[8];
         /// <summary>Every line received, in order.</summary>
-        public List<string> Received { get; } = new List<string>();
+        public ConcurrentQueue<string> Received { get; } = new ConcurrentQueue<string>();
         public Action<string> Log { get; set; }
 
         /// <summary>Listens on the port (0: the system picks one, kept for a restart).</summary>
         public void Start()
         {
-            _listener = new TcpListener(IPAddress.Loopback, Port);
+            _listener = new TcpListener(IPAddress.Parse(Ip), Port);
             _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _listener.Start();
             Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
@@ -104,9 +108,8 @@ namespace ModuleSimulator
 
         private void Handle(Stream client, string line)
         {
-            lock (_lock)
-                Received.Add(line);
-            Log?.Invoke(Port + " <- " + line);
+            Received.Enqueue(line);
+            Log?.Invoke(Ip + ":" + Port + " <- " + line);
             var colon = line.IndexOf(':');
             var command = colon < 0 ? line : line.Substring(0, colon);
             var args = colon < 0 ? new string[0] : line.Substring(colon + 1).Split(',');
@@ -174,7 +177,7 @@ namespace ModuleSimulator
 
         private void Write(Stream client, string line)
         {
-            Log?.Invoke(Port + " -> " + line);
+            Log?.Invoke(Ip + ":" + Port + " -> " + line);
             var bytes = Encoding.ASCII.GetBytes(line + "\r\n");
             try
             {
@@ -191,7 +194,7 @@ namespace ModuleSimulator
     public static class Program
     {
         private const string Usage =
-            "uso: ModuleSimulator porta:rele|dimmer:saidas:MAC ...\n" +
+            "uso: ModuleSimulator ip:porta:rele|dimmer:saidas:MAC ...\n" +
             "entrada: in M E V (entrada E do modulo M vira V: 0, 1 ou 2), out M S V, blind M C P (0..255), quit";
 
         public static int Main(string[] args)
@@ -200,16 +203,16 @@ namespace ModuleSimulator
             foreach (var arg in args)
             {
                 var parts = arg.Split(':');
-                if (parts.Length != 4 || !int.TryParse(parts[0], out var port) || !int.TryParse(parts[2], out var outputs)
-                    || (parts[1] != "rele" && parts[1] != "dimmer") || outputs < 1 || outputs > 12)
+                if (parts.Length != 5 || !IPAddress.TryParse(parts[0], out _) || !int.TryParse(parts[1], out var port)
+                    || !int.TryParse(parts[3], out var outputs) || (parts[2] != "rele" && parts[2] != "dimmer") || outputs < 1 || outputs > 12)
                 {
                     Console.Error.WriteLine(Usage);
                     return 2;
                 }
-                var module = new SimulatedModule(port, parts[1] == "dimmer", outputs, parts[3]) { Log = Console.WriteLine };
+                var module = new SimulatedModule(parts[0], port, parts[2] == "dimmer", outputs, parts[4]) { Log = Console.WriteLine };
                 module.Start();
                 modules.Add(module);
-                Console.WriteLine("modulo " + modules.Count + ": " + parts[1] + " " + outputs + " saidas, MAC " + module.Mac + ", porta " + module.Port);
+                Console.WriteLine("modulo " + modules.Count + ": " + parts[2] + " " + outputs + " saidas, MAC " + module.Mac + ", em " + module.Ip + ":" + module.Port);
             }
             if (modules.Count == 0)
             {
