@@ -22,12 +22,11 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
     /// <summary>A property value or command argument: a bool, a string or a number.</summary>
     public readonly struct DriverEntityValue
     {
-        public DriverEntityValue(string value) { Value = value ?? string.Empty; Type = DriverEntityValueType.String; }
-        public DriverEntityValue(bool value) { Value = value; Type = DriverEntityValueType.Boolean; }
-        public DriverEntityValue(double value) { Value = value; Type = DriverEntityValueType.Decimal; }
+        public DriverEntityValue(string value) => Value = value ?? string.Empty;
+        public DriverEntityValue(bool value) => Value = value;
+        public DriverEntityValue(double value) => Value = value;
 
         public object Value { get; }
-        public DriverEntityValueType Type { get; }
 
         /// <summary>The value converted to a command parameter's type.</summary>
         public object As(Type type) => type == typeof(string) ? ToString() : Convert.ChangeType(Value, type, CultureInfo.InvariantCulture);
