@@ -219,6 +219,7 @@ namespace EvvoNia.SyteRix.CrestronDriver
         private readonly bool _dimmable;
         private double _level;
         private double? _pendingLevel;
+        private readonly object _pendingLock = new object();
         private bool _isOn;
         private string _moduleName;
         private string _tileIcon;
@@ -297,7 +298,7 @@ namespace EvvoNia.SyteRix.CrestronDriver
             // Each call restarts the 250 ms timer, so a burst of values sends only the last one,
             // 250 ms after the final call. The level is published at once so the UI follows the
             // slider before the module does.
-            _pendingLevel = value;
+            lock (_pendingLock) _pendingLevel = value;
             PublishLevel(value);
             _levelTimer.Change(Debounce, System.Threading.Timeout.InfiniteTimeSpan);
         }
@@ -368,7 +369,7 @@ namespace EvvoNia.SyteRix.CrestronDriver
             level = Math.Max(0, Math.Min(100, Math.Round(level)));
             // A relay has no partial level, so any non-zero target is shown as 100.
             PublishLevel(_dimmable || level == 0 ? level : 100);
-            Controller.SetLevel(Slot, Output, (int)level, Math.Max(0, rampSeconds));
+            if (!Controller.SetLevel(Slot, Output, (int)level, Math.Max(0, rampSeconds))) Resync();
         }
 
         /// <summary>Liga, aguarda e desliga.</summary>
@@ -467,11 +468,15 @@ namespace EvvoNia.SyteRix.CrestronDriver
 
         private void FlushLevel()
         {
-            // Runs on the timer thread. The value is read and cleared before sending, so a newer
-            // SetLevel during the send starts a fresh pending value.
-            double? pending = _pendingLevel;
+            // Runs on the timer thread. The value is read and cleared under the lock before sending,
+            // so a newer SetLevel during the send starts a fresh pending value and is not wiped.
+            double? pending;
+            lock (_pendingLock)
+            {
+                pending = _pendingLevel;
+                _pendingLevel = null;
+            }
             if (!pending.HasValue) return;
-            _pendingLevel = null;
             // The value was already rounded in SetLevel, so the int cast loses nothing. A null
             // ramp is passed, unlike SetLevelWithRamp.
             if (!Controller.SetLevel(Slot, Output, (int)pending.Value, null)) Resync();

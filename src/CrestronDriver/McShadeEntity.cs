@@ -15,6 +15,7 @@ namespace EvvoNia.SyteRix.CrestronDriver
         private static readonly TimeSpan Debounce = TimeSpan.FromMilliseconds(400);
         private double _position;
         private double? _pending;
+        private readonly object _pendingLock = new object();
         /// <summary>Ha leitura valida da posicao.</summary>
         private bool _known;
         private bool _isOpen;
@@ -74,7 +75,7 @@ namespace EvvoNia.SyteRix.CrestronDriver
                 return;
             }
             // Rounds and clamps to 0..100 before storing, so 42.6 becomes 43 and 120 becomes 100.
-            _pending = Math.Max(0, Math.Min(100, Math.Round(value)));
+            lock (_pendingLock) _pending = Math.Max(0, Math.Min(100, Math.Round(value)));
             // Each call restarts the 400 ms one-shot timer, so during a drag only the last value
             // is sent to the module.
             _positionTimer.Change(Debounce, System.Threading.Timeout.InfiniteTimeSpan);
@@ -148,9 +149,14 @@ namespace EvvoNia.SyteRix.CrestronDriver
         private void FlushPosition()
         {
             // Runs on a thread-pool thread when the timer fires; the value is taken and cleared
-            // before sending, so reports are applied again from here on.
-            var value = _pending;
-            _pending = null;
+            // under the lock before sending, so reports are applied again from here on and a newer
+            // slider value is not wiped.
+            double? value;
+            lock (_pendingLock)
+            {
+                value = _pending;
+                _pending = null;
+            }
             if (value != null && !Controller.SetBlind(Slot, Channel, (int)value.Value))
                 Resync();
         }
