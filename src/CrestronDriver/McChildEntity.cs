@@ -36,9 +36,9 @@ namespace EvvoNia.SyteRix.CrestronDriver
 
             base.AddProperty(this, "extension:uiDefinition", _uiDefinition);
             base.AddCommand(this, "extension:doCommand",
-                new ExtensionDoCommandExecutor(new Func<string, BoundItem<CommandInstance>>(GetCommand), resources.Logger));
+                new ExtensionDoCommandExecutor(GetCommand, resources.Logger));
             base.AddCommand(this, "extension:setPropertyValue",
-                new ExtensionSetPropertyValueExecutor(new Func<string, BoundItem<CommandInstance>>(GetCommand), resources.Logger));
+                new ExtensionSetPropertyValueExecutor(GetCommand, resources.Logger));
 
             // Strings are fetched through the delegate at use time, not captured here.
             LabelProperties.Register(
@@ -126,12 +126,12 @@ namespace EvvoNia.SyteRix.CrestronDriver
         public void SetOnline(bool online)
         {
             // AlwaysOnline entities report online whatever the slot state is.
-            OnlineIndicatorIsOnline = AlwaysOnline | online;
+            OnlineIndicatorIsOnline = AlwaysOnline || online;
         }
 
         public virtual void Refresh()
         {
-            LabelProperties.NotifyAll(new Action<string, DriverEntityValue>(base.NotifyPropertyChanged), S);
+            LabelProperties.NotifyAll(base.NotifyPropertyChanged, S);
         }
 
         protected bool Blocked()
@@ -202,11 +202,11 @@ namespace EvvoNia.SyteRix.CrestronDriver
             _moduleName = module.Name;
 
             // Created disarmed; only SetLevel arms it.
-            _levelTimer = new System.Threading.Timer(_ => FlushLevel(), null, -1, -1);
+            _levelTimer = new System.Threading.Timer(_ => FlushLevel(), null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 
-            base.AddProperty((object)this, "level",
+            base.AddProperty(this, "level",
                 DynamicDefinitions.Number("Level", 0, 100, 1, "%",
-                    new Func<object, double>(entity => ((McLightEntity)entity)._level)));
+                    entity => ((McLightEntity)entity)._level));
 
             // Read straight from the controller. Notifications are still suppressed here, so
             // Start's Refresh publishes these values.
@@ -463,7 +463,7 @@ namespace EvvoNia.SyteRix.CrestronDriver
         private void CancelPending()
         {
             _pendingLevel = null;
-            _levelTimer.Change(-1, -1);
+            _levelTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
         }
 
         private void FlushLevel()

@@ -29,7 +29,7 @@ namespace EvvoNia.SyteRix.CrestronDriver
             Channel = channel;
             _moduleName = module.Name;
             // Created stopped; only SetPosition arms it.
-            _positionTimer = new Timer(_ => FlushPosition(), null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            _positionTimer = new Timer(_ => FlushPosition(), null, Timeout.Infinite, Timeout.Infinite);
             AddProperty(this, "position", DynamicDefinitions.Number("Position", 0, 100, 1, "%", entity => ((McShadeEntity)entity)._position));
             var known = Controller.BlindPosition(Slot, channel);
             _known = known.HasValue;
@@ -78,7 +78,7 @@ namespace EvvoNia.SyteRix.CrestronDriver
             lock (_pendingLock) _pending = Math.Max(0, Math.Min(100, Math.Round(value)));
             // Each call restarts the 400 ms one-shot timer, so during a drag only the last value
             // is sent to the module.
-            _positionTimer.Change(Debounce, System.Threading.Timeout.InfiniteTimeSpan);
+            _positionTimer.Change(Debounce, Timeout.InfiniteTimeSpan);
         }
 
         [EntityCommand(Id = "open", FriendlyName = "Open")]
@@ -164,7 +164,7 @@ namespace EvvoNia.SyteRix.CrestronDriver
         private void CancelPending()
         {
             _pending = null;
-            _positionTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            _positionTimer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         private void Resync()
