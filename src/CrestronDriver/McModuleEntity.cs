@@ -41,12 +41,12 @@ namespace EvvoNia.SyteRix.CrestronDriver
                 _inLast[i] = string.Empty;
                 // The loop variable is copied so each lambda keeps its own index instead of
                 // reading the loop's final value.
-                int slot = i;
+                int index = i;
                 string n = (i + 1).ToString(CultureInfo.InvariantCulture);
                 AddProperty(this, "in" + n + "Label",
-                    DynamicDefinitions.Text(e => ((McModuleEntity)e)._inLabels[slot]));
+                    DynamicDefinitions.Text(e => ((McModuleEntity)e)._inLabels[index]));
                 AddCommand(this, "setIn" + n + "Type",
-                    DynamicDefinitions.Setter("setIn" + n + "Type", v => SetInputMode(slot + 1, v)));
+                    DynamicDefinitions.Setter("setIn" + n + "Type", v => SetInputMode(index + 1, v)));
             }
 
             // Range 0 to 8 in steps of 1. The getter reads the current module, so it follows
@@ -111,7 +111,7 @@ namespace EvvoNia.SyteRix.CrestronDriver
                 Notify("in" + (i + 1).ToString(CultureInfo.InvariantCulture) + "Type",
                     module.InputModes[i].ToString());
             }
-            Notify("blindCount", (double)module.Blinds);
+            Notify("blindCount", module.Blinds);
             UpdateEvents();
             UpdateStatus();
         }
@@ -197,11 +197,11 @@ namespace EvvoNia.SyteRix.CrestronDriver
                 for (int i = 0; i < 12; i++)
                 {
                     // Same per-iteration copy as in the constructor, for the selector getter.
-                    int slot = i;
+                    int index = i;
                     AddProperty(this, "in" + (i + 1).ToString(CultureInfo.InvariantCulture) + "Type",
                         DynamicDefinitions.Selector(
                             "Input " + (i + 1).ToString(CultureInfo.InvariantCulture), values,
-                            e => ((McModuleEntity)e)._module.InputModes[slot].ToString()));
+                            e => ((McModuleEntity)e)._module.InputModes[index].ToString()));
                 }
             }
             return !first;
