@@ -221,7 +221,7 @@ namespace EvvoNia.SyteRix.Core
             }
         }
 
-        /// <summary>Aplica uma mudanca no modulo do project-state, levando SystemChanged.</summary>
+        /// <summary>Aplica uma mudanca no modulo do sistema, levando SystemChanged.</summary>
         private bool UpdateModule(int slot, Func<McModule, bool> change)
         {
             McSystem snapshot;
@@ -446,7 +446,7 @@ namespace EvvoNia.SyteRix.Core
                     state.Inputs[index] = value;
                     // O primeiro status nao e evento. No modo Sw cada status com a
                     // entrada ativa e evento; nos outros, so as mudancas.
-                    if (first ? false : mode == InputMode.Sw ? value != 0 : value != previous)
+                    if (!first && (mode == InputMode.Sw ? value != 0 : value != previous))
                         inputChanges.Add((index + 1, mode, value, previous));
                 }
             }
